@@ -79,7 +79,7 @@ internal sealed class CompanionPairSetupClient
         _logger.LogInformation("Companion Pair-Setup: sending M1 (PIN will appear on the accessory)");
         await SendPairingAsync(CompanionFrameType.PairSetupStart, BuildM1(), ct).ConfigureAwait(false);
 
-        var m2Tlvs = await ReadPairingAsync(CompanionFrameType.PairSetupNext, ct).ConfigureAwait(false);
+        var m2Tlvs = await ReadPairingAsync(_connection, _logger, CompanionFrameType.PairSetupNext, ct).ConfigureAwait(false);
         // A reply carrying any State other than 2 aborts the flow before anything is cached.
         RequireState(m2Tlvs, 2);
 
@@ -103,7 +103,7 @@ internal sealed class CompanionPairSetupClient
 
         await SendPairingAsync(CompanionFrameType.PairSetupNext, BuildM3(srp), ct).ConfigureAwait(false);
 
-        var m4Tlvs = await ReadPairingAsync(CompanionFrameType.PairSetupNext, ct).ConfigureAwait(false);
+        var m4Tlvs = await ReadPairingAsync(_connection, _logger, CompanionFrameType.PairSetupNext, ct).ConfigureAwait(false);
         RequireState(m4Tlvs, 4);
 
         var serverProof = m4Tlvs.RequireValue(TlvType.Proof);
@@ -116,7 +116,7 @@ internal sealed class CompanionPairSetupClient
 
         await SendPairingAsync(CompanionFrameType.PairSetupNext, BuildM5(sessionKey), ct).ConfigureAwait(false);
 
-        var m6Tlvs = await ReadPairingAsync(CompanionFrameType.PairSetupNext, ct).ConfigureAwait(false);
+        var m6Tlvs = await ReadPairingAsync(_connection, _logger, CompanionFrameType.PairSetupNext, ct).ConfigureAwait(false);
         RequireState(m6Tlvs, 6);
         var encResponse = m6Tlvs.RequireValue(TlvType.EncryptedData);
 
@@ -225,18 +225,19 @@ internal sealed class CompanionPairSetupClient
         await _connection.SendFrameAsync(frameType, wire, ct).ConfigureAwait(false);
     }
 
-    private async Task<IReadOnlyList<TlvEntry>> ReadPairingAsync(CompanionFrameType expected, CancellationToken ct)
+    internal static async Task<IReadOnlyList<TlvEntry>> ReadPairingAsync(
+        CompanionConnection connection, ILogger logger, CompanionFrameType expected, CancellationToken ct)
     {
         // Any number of NoOp frames are consumed here. Only the first non-NoOp frame is checked
         // against the expected type.
-        var frame = await _connection.ReadFrameAsync(ct).ConfigureAwait(false);
+        var frame = await connection.ReadFrameAsync(ct).ConfigureAwait(false);
 
         // NoOp frames may arrive between exchanges. Skip them silently — they are not
         // protocol responses to this flow.
         while (frame.Type == CompanionFrameType.NoOp)
         {
-            _logger.LogDebug("Pair-Setup: ignoring NoOp frame");
-            frame = await _connection.ReadFrameAsync(ct).ConfigureAwait(false);
+            logger.LogDebug("Pairing: ignoring NoOp frame");
+            frame = await connection.ReadFrameAsync(ct).ConfigureAwait(false);
         }
 
         if (frame.Type != expected)
@@ -272,7 +273,7 @@ internal sealed class CompanionPairSetupClient
         return tlvs;
     }
 
-    private static void RequireState(IReadOnlyList<TlvEntry> tlvs, byte expected)
+    internal static void RequireState(IReadOnlyList<TlvEntry> tlvs, byte expected)
     {
         var state = tlvs.TryGetByte(TlvType.State);
         // A missing State reads as null, which never equals the expected byte, so absence throws
@@ -284,7 +285,7 @@ internal sealed class CompanionPairSetupClient
     /// <summary>
     /// This joins the parts in argument order. Empty arrays contribute nothing.
     /// </summary>
-    private static byte[] Concat(params byte[][] parts)
+    internal static byte[] Concat(params byte[][] parts)
     {
         var total = 0;
         foreach (var p in parts) total += p.Length;

@@ -65,7 +65,7 @@ internal sealed class CompanionRpcClient : IAsyncDisposable
         var request = new Dictionary<string, object>
         {
             ["_i"] = intent,
-            ["_t"] = "2",
+            ["_t"] = 2,
             ["_x"] = (int)id,
         };
         if (command != null) request["_c"] = command;
@@ -104,7 +104,7 @@ internal sealed class CompanionRpcClient : IAsyncDisposable
         var request = new Dictionary<string, object>
         {
             ["_i"] = intent,
-            ["_t"] = "1",
+            ["_t"] = 1,
             ["_x"] = (int)id,
         };
         if (command != null) request["_c"] = command;

@@ -1,0 +1,11 @@
+namespace AppleTvHomeKit;
+
+public enum AppleTvConnectionState
+{
+    Disconnected,
+    Connecting,
+    Connected,
+    Reconnecting,
+    Faulted,
+    Closed,
+}
