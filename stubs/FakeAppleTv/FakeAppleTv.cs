@@ -108,7 +108,6 @@ public sealed partial class FakeAppleTv : IAsyncDisposable
         lock (_tasks) tasks = _tasks.ToArray();
         try { await Task.WhenAll(tasks).WaitAsync(TimeSpan.FromSeconds(5)).ConfigureAwait(false); }
         catch { /* shutting down */ }
-        _cts.Dispose();
     }
 
     /// <summary>

@@ -47,7 +47,7 @@ internal sealed class MrpProtocolClient : IAsyncDisposable
     // Content-item / playback-state cache. Snapshotted on SET_STATE_MESSAGE
     // and UPDATE_CONTENT_ITEM_MESSAGE; diffed against _lastFiredNowPlaying
     // before firing NowPlayingChanged to avoid event storms.
-    private readonly Dictionary<string, ContentItem> _items = new();
+    private readonly OrderedDictionary<string, ContentItem> _items = new();
     /// <summary>
     /// Stays Unknown until a SET_STATE message carries a playback state.
     /// </summary>
@@ -329,10 +329,12 @@ internal sealed class MrpProtocolClient : IAsyncDisposable
                     if (string.IsNullOrEmpty(item.Identifier)) continue;
                     // Merging keeps fields from earlier updates that a partial update leaves out.
                     // New items are cloned so the cache does not share the parsed message.
-                    if (_items.TryGetValue(item.Identifier, out var cached))
+                    // An updated item is re-added last, so the newest update is the one reported.
+                    if (_items.Remove(item.Identifier, out var cached))
                         cached.MergeFrom(item);
                     else
-                        _items[item.Identifier] = item.Clone();
+                        cached = item.Clone();
+                    _items.Add(item.Identifier, cached);
                 }
             }
         }
@@ -352,10 +354,11 @@ internal sealed class MrpProtocolClient : IAsyncDisposable
             {
                 if (string.IsNullOrEmpty(item.Identifier)) continue;
                 // Same merge-or-clone rule as in HandleSetState.
-                if (_items.TryGetValue(item.Identifier, out var cached))
+                if (_items.Remove(item.Identifier, out var cached))
                     cached.MergeFrom(item);
                 else
-                    _items[item.Identifier] = item.Clone();
+                    cached = item.Clone();
+                _items.Add(item.Identifier, cached);
             }
         }
 
