@@ -219,6 +219,11 @@ public class JobTests
         await tv.SkipNextAsync(_ct).WaitAsync(Timeout);
         now = (await next).NowPlaying;
         Assert.Equal((nextItem.Artist, nextItem.Album, PlaybackState.Playing), (now.Artist, now.Album, now.PlaybackState));
+
+        // Back to an item seen before: the newest update is reported, not the first one cached.
+        var back = Showing(tv, firstItem);
+        await tv.SkipPreviousAsync(_ct).WaitAsync(Timeout);
+        await back;
     }
 
     [Fact]
