@@ -224,6 +224,14 @@ public class JobTests
         var back = Showing(tv, firstItem);
         await tv.SkipPreviousAsync(_ct).WaitAsync(Timeout);
         await back;
+
+        // With nothing on the AirPlay port, the Companion session still connects.
+        var closed = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        closed.Start();
+        var unused = ((System.Net.IPEndPoint)closed.LocalEndpoint).Port;
+        closed.Stop();
+        await using var plain = await ConnectAsync(options with { AirPlayPort = unused });
+        Assert.Equal(S.Connected, plain.State);
     }
 
     [Fact]
