@@ -64,7 +64,7 @@ while (Console.ReadLine() is { } line)
                 await tv.DisconnectAsync(ct);
                 return 0;
             case "long": await tv.LongPressAsync(Button(arg), TimeSpan.FromMilliseconds(int.Parse(words[2])), ct); break;
-            case "down": await tv.ButtonDownAsync(Button(arg), ct); break;
+            case "down" when words.Length > 1: await tv.ButtonDownAsync(Button(arg), ct); break;
             case "up" when words.Length > 1: await tv.ButtonUpAsync(Button(arg), ct); break;
             case "play": await tv.PlayAsync(ct); break;
             case "pause": await tv.PauseAsync(ct); break;
