@@ -65,12 +65,12 @@ internal sealed class EncryptedTcpChannel : IAsyncDisposable
     public async Task SendAsync(ReadOnlyMemory<byte> plaintext, CancellationToken ct)
     {
         if (_stream is null || _codec is null) throw new InvalidOperationException("Channel not connected");
-        // Encrypt takes the codec's own lock. The write lock below only keeps each caller's frames
-        // contiguous on the stream.
-        byte[] wire = _codec.Encrypt(plaintext.Span);
+        // Encrypting under the write lock puts frames on the stream in counter order, and keeps
+        // each caller's frames contiguous.
         await _writeLock.WaitAsync(ct).ConfigureAwait(false);
         try
         {
+            byte[] wire = _codec.Encrypt(plaintext.Span);
             await _stream.WriteAsync(wire, ct).ConfigureAwait(false);
         }
         finally

@@ -113,13 +113,12 @@ internal sealed class CompanionConnection : IAsyncDisposable
                 throw new InvalidOperationException($"Cannot send in state {_state}");
         }
 
-        byte[] wire = BuildOutboundFrame(type, payload.Span);
-
-        // The lock keeps each frame's bytes together on the stream when several callers send at
-        // once.
+        // The frame is built under the lock, so frames reach the stream in counter order and each
+        // frame's bytes stay together when several callers send at once.
         await _writeLock.WaitAsync(ct).ConfigureAwait(false);
         try
         {
+            byte[] wire = BuildOutboundFrame(type, payload.Span);
             await _stream!.WriteAsync(wire, ct).ConfigureAwait(false);
         }
         finally
