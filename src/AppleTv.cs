@@ -697,28 +697,40 @@ public sealed class AppleTv : IAsyncDisposable
 
         var conn = new CompanionConnection(host, port,
             _loggerFactory.CreateLogger<CompanionConnection>());
-        await conn.ConnectAsync(ct).ConfigureAwait(false);
+        CompanionRpcClient? rpc = null;
+        try
+        {
+            await conn.ConnectAsync(ct).ConfigureAwait(false);
 
-        var verify = new CompanionPairVerifyClient(
-            conn, _options.Controller, _options.AccessoryPairing,
-            _loggerFactory.CreateLogger<CompanionPairVerifyClient>());
-        await verify.ExecuteAsync(ct).ConfigureAwait(false);
+            var verify = new CompanionPairVerifyClient(
+                conn, _options.Controller, _options.AccessoryPairing,
+                _loggerFactory.CreateLogger<CompanionPairVerifyClient>());
+            await verify.ExecuteAsync(ct).ConfigureAwait(false);
 
-        var rpc = new CompanionRpcClient(conn, _loggerFactory.CreateLogger<CompanionRpcClient>());
-        // The notification handler is attached before the handshake so pushes during setup are
-        // delivered.
-        rpc.Notification += OnRpcNotification;
-        rpc.Start();
-        // Until the lock below publishes conn, OnConnectionFaulted ignores its faults because conn
-        // is not yet _connection.
-        conn.ConnectionFaulted += OnConnectionFaulted;
+            rpc = new CompanionRpcClient(conn, _loggerFactory.CreateLogger<CompanionRpcClient>());
+            // The notification handler is attached before the handshake so pushes during setup are
+            // delivered.
+            rpc.Notification += OnRpcNotification;
+            rpc.Start();
+            // Until the lock below publishes conn, OnConnectionFaulted ignores its faults because conn
+            // is not yet _connection.
+            conn.ConnectionFaulted += OnConnectionFaulted;
 
-        await RunInitHandshakeAsync(rpc, ct).ConfigureAwait(false);
+            await RunInitHandshakeAsync(rpc, ct).ConfigureAwait(false);
 
-        // Re-issue any event subscriptions the consumer asked for in a prior session. The set
-        // persists across reconnects and is replayed each time the handshake completes, so
-        // long-running apps keep per-event filtering after a TCP drop.
-        await ResubscribeEventsAsync(rpc, ct).ConfigureAwait(false);
+            // Re-issue any event subscriptions the consumer asked for in a prior session. The set
+            // persists across reconnects and is replayed each time the handshake completes, so
+            // long-running apps keep per-event filtering after a TCP drop.
+            await ResubscribeEventsAsync(rpc, ct).ConfigureAwait(false);
+        }
+        catch
+        {
+            // Until the lock below publishes them, no teardown knows of this connection and
+            // client, so a failed attempt releases them here.
+            if (rpc is not null) await rpc.DisposeAsync().ConfigureAwait(false);
+            await conn.DisposeAsync().ConfigureAwait(false);
+            throw;
+        }
 
         // Per-connection CTSes — created BEFORE the pump starts so a teardown racing a pump
         // dispatch can reliably cancel in-flight work.

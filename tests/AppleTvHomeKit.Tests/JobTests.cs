@@ -101,6 +101,7 @@ public class JobTests
         await using var rejected = new AppleTv(stranger, NullLoggerFactory.Instance);
         await Assert.ThrowsAsync<PairingException>(() => rejected.ConnectAsync(_ct).WaitAsync(Timeout));
         Assert.Equal(S.Faulted, rejected.State);
+        await Until(() => device.CompanionClientCount == 0); // the failed attempt closed its socket
     }
 
     [Fact]
