@@ -839,7 +839,18 @@ public sealed class AppleTv : IAsyncDisposable
                 _loggerFactory.CreateLogger<MrpProtocolClient>());
             // The handler is attached before the handshake so updates sent during it are not lost.
             mrp.NowPlayingChanged += OnMrpNowPlayingChanged;
-            await mrp.RunHandshakeAsync(ct).ConfigureAwait(false);
+            try
+            {
+                await mrp.RunHandshakeAsync(ct).ConfigureAwait(false);
+            }
+            catch
+            {
+                // Nothing holds the connected session yet, so a failed handshake closes it here.
+                mrp.NowPlayingChanged -= OnMrpNowPlayingChanged;
+                await mrp.DisposeAsync().ConfigureAwait(false);
+                await ap2.DisposeAsync().ConfigureAwait(false);
+                throw;
+            }
             // Fields are published only after the handshake succeeds. On failure, _airplay and
             // _mrp stay null.
             lock (_stateLock)
@@ -849,9 +860,10 @@ public sealed class AppleTv : IAsyncDisposable
             }
             _logger.LogInformation("AirPlay metadata channel ready");
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {
-            // Outer caller cancelled — let it propagate so ConnectAsync honours the token.
+            // Outer caller cancelled — let it propagate so ConnectAsync honours the token. An
+            // internal timeout is a setup failure like any other and is only logged below.
             throw;
         }
         catch (Exception ex)

@@ -29,6 +29,9 @@ public sealed partial class FakeAppleTv
         UpdateContentItemMessageExtensions.UpdateContentItemMessage,
     };
 
+    /// <summary>While set, the data stream reads MRP messages and answers none, as a hung media service would.</summary>
+    public volatile bool MrpSilent;
+
     private TcpListener? _airPlayListener;
     // Event and data listeners opened by SETUP, and every accepted AirPlay socket, so StopAirPlay can close them.
     private readonly ConcurrentDictionary<TcpListener, byte> _airPlaySideListeners = new();
@@ -253,6 +256,7 @@ public sealed partial class FakeAppleTv
                         Print($"AirPlay data: MRP {message.Type} (seqno {frame.Seqno})");
                         types.Add(message.Type);
                     }
+                    if (MrpSilent) continue;
                     await link.WriteAsync(DataStreamFraming.EncodeEmptyReplyFrame(frame.Seqno), ct).ConfigureAwait(false);
 
                     if (types.Contains(ProtocolMessage.Types.Type.ClientUpdatesConfigMessage))

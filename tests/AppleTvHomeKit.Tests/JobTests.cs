@@ -233,6 +233,13 @@ public class JobTests
         closed.Stop();
         await using var plain = await ConnectAsync(options with { AirPlayPort = unused });
         Assert.Equal(S.Connected, plain.State);
+
+        // A media service that never answers times the MRP handshake out (10 s); the session
+        // still connects.
+        device.MrpSilent = true;
+        await using var muted = new AppleTv(options, NullLoggerFactory.Instance);
+        await muted.ConnectAsync(_ct).WaitAsync(TimeSpan.FromSeconds(20));
+        Assert.Equal(S.Connected, muted.State);
     }
 
     [Fact]
