@@ -178,10 +178,18 @@ public sealed class AppleTv : IAsyncDisposable
 
             if (shouldReconnect)
             {
-                // The loop's first step is another teardown, which returns at once here because
-                // everything was already cleared.
-                _reconnectCts = new CancellationTokenSource();
-                _reconnectTask = Task.Run(() => ReconnectLoopAsync(_reconnectCts.Token));
+                lock (_stateLock)
+                {
+                    // A DisconnectAsync or DisposeAsync during the teardown above left Reconnecting
+                    // and found no loop to cancel, so none is started then. The loop's first step
+                    // is another teardown, which returns at once here because everything was
+                    // already cleared.
+                    if (_state == AppleTvConnectionState.Reconnecting)
+                    {
+                        _reconnectCts = new CancellationTokenSource();
+                        _reconnectTask = Task.Run(() => ReconnectLoopAsync(_reconnectCts.Token));
+                    }
+                }
             }
             // The caller still gets the exception, even when a background reconnect has just been
             // started.
@@ -1268,7 +1276,15 @@ public sealed class AppleTv : IAsyncDisposable
 
             // Only a fault on a Connected session starts a reconnect or a teardown from here.
             shouldAutoReconnect = _options.ReconnectPolicy.Enabled;
-            if (shouldAutoReconnect) TransitionTo(AppleTvConnectionState.Reconnecting, ex);
+            if (shouldAutoReconnect)
+            {
+                // The loop runs off-thread: its first step is a teardown that awaits the task
+                // which may have raised this fault. It is published under the lock and before the
+                // state change, so a DisconnectAsync that follows finds it to cancel.
+                _reconnectCts = new CancellationTokenSource();
+                _reconnectTask = Task.Run(() => ReconnectLoopAsync(_reconnectCts.Token));
+                TransitionTo(AppleTvConnectionState.Reconnecting, ex);
+            }
             else TransitionTo(AppleTvConnectionState.Faulted, ex);
         }
 
@@ -1283,13 +1299,6 @@ public sealed class AppleTv : IAsyncDisposable
                 await TearDownCurrentAsync().ConfigureAwait(false);
                 FailPendingCommands(new InvalidOperationException("Connection faulted; reconnect disabled", ex));
             });
-        }
-        else
-        {
-            // The reconnect loop runs off-thread for the same reason. Its first step is a teardown
-            // that awaits the task which may have raised this fault.
-            _reconnectCts = new CancellationTokenSource();
-            _reconnectTask = Task.Run(() => ReconnectLoopAsync(_reconnectCts.Token));
         }
     }
 
@@ -1376,7 +1385,7 @@ public sealed class AppleTv : IAsyncDisposable
                 // to Connected.
                 break;
             }
-            catch (OperationCanceledException)
+            catch (OperationCanceledException) when (ct.IsCancellationRequested)
             {
                 break;
             }
