@@ -61,6 +61,10 @@ internal sealed class CompanionRpcClient : IAsyncDisposable
         // The entry is registered before sending, so a reply that arrives immediately finds it and
         // is not raised as a notification.
         _pending[id] = tcs;
+        // A reader that has already ended would complete no entry, so the request is refused
+        // before it is sent.
+        if (_readerTask.IsCompleted && _pending.TryRemove(id, out _))
+            throw new InvalidOperationException("RPC read loop has ended");
 
         var request = new Dictionary<string, object>
         {
@@ -160,7 +164,7 @@ internal sealed class CompanionRpcClient : IAsyncDisposable
                     {
                         correlationId = Convert.ToInt64(xObj);
                     }
-                    catch (InvalidCastException)
+                    catch (Exception ex) when (ex is InvalidCastException or FormatException or OverflowException)
                     {
                     }
                 }

@@ -85,4 +85,33 @@ public class TransportTests
         SendAll(n, b => channel.SendAsync(b, _ct));
         await decrypted;
     }
+
+    [Fact]
+    public async Task Rpc_reply_is_matched_past_an_unreadable_id_and_a_request_after_the_reader_ends_is_refused()
+    {
+        var (conn, peer) = await OpenCompanionAsync();
+        await using var _ = conn;
+        using var __ = peer;
+        using var seal = new ChaCha20Poly1305Codec(K1);
+        uint counter = 0;
+        async Task PushAsync(object x)
+        {
+            var payload = OPack.Encode(new Dictionary<string, object?> { ["_i"] = "_ping", ["_t"] = 3, ["_x"] = x });
+            byte[] header = [0x08, 0, 0, (byte)(payload.Length + 16)];
+            await peer.SendAsync((byte[])[.. header, .. seal.Seal(Nonce(counter++), payload, header)]);
+        }
+
+        var rpc = new CompanionRpcClient(conn, NullLogger<CompanionRpcClient>.Instance);
+        var notified = new TaskCompletionSource<object>();
+        rpc.Notification += (_, e) => notified.TrySetResult(e.Payload["_x"]);
+        rpc.Start();
+        var reply = rpc.SendAsync("_ping", null!, _ct);
+        await PushAsync("abc");
+        await PushAsync(1);
+        Assert.Equal(1L, Convert.ToInt64((await reply.WaitAsync(TimeSpan.FromSeconds(10)))["_x"]));
+        Assert.Equal("abc", await notified.Task);
+
+        await rpc.DisposeAsync();
+        await Assert.ThrowsAsync<InvalidOperationException>(() => rpc.SendAsync("_ping", null!, _ct).WaitAsync(TimeSpan.FromSeconds(10)));
+    }
 }
