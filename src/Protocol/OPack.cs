@@ -106,10 +106,9 @@ public static class OPack
                     WriteByte((byte)boolByte);
                     break;
                 case Guid g:
-                    // ToByteArray uses .NET's Guid layout, with the first three fields
-                    // little-endian. ReadUuid rebuilds with the same layout, so values round-trip.
+                    // The 16 bytes go in network byte order, as ReadUuid reads them.
                     WriteByte(0x05);
-                    WriteBytes(g.ToByteArray());
+                    WriteBytes(g.ToByteArray(bigEndian: true));
                     break;
                 // Every integer type goes through long. Convert.ToInt64 throws OverflowException
                 // for a ulong above long.MaxValue.
@@ -407,7 +406,7 @@ public static class OPack
         private Guid ReadUuid()
         {
             var bytes = ReadFixedBuffer(16);
-            return new Guid(bytes);
+            return new Guid(bytes, bigEndian: true);
         }
 
         private float ReadFloat32()

@@ -91,6 +91,15 @@ public class CodecTests
     }
 
     [Fact]
+    public void OPack_uuid_is_16_bytes_in_network_order()
+    {
+        var id = Guid.Parse("00112233-4455-6677-8899-aabbccddeeff");
+        var wire = Cat([0x05], Hex("00112233445566778899aabbccddeeff"));
+        Assert.Equal(wire, OPack.Encode(id));
+        Assert.Equal(id, OPack.Decode(wire));
+    }
+
+    [Fact]
     public void Tlv8_fragments_long_values_keeps_separated_values_apart_and_rejects_truncation()
     {
         var big = Seq(300);
@@ -191,6 +200,13 @@ public class CodecTests
         Assert.Equal(0x0102030405060708UL, f.Seqno);
         var protos = DataStreamFraming.ExtractProtobufsFromFramePayload(f.Payload);
         Assert.Equal(msg.ToByteArray(), Assert.Single(protos));
+
+        // An 8-byte first message has the prefix 0x08, the tag a raw protobuf starts with.
+        byte[] Data(byte[] data) => BinaryPlist.Encode(new Dictionary<string, object?>
+            { ["params"] = new Dictionary<string, object?> { ["data"] = data } });
+        Assert.Equal(new[] { Hex("0801120461626364"), Hex("0802") },
+            DataStreamFraming.ExtractProtobufsFromFramePayload(Data(Hex("08 0801120461626364 02 0802"))));
+        Assert.Equal(Hex("0801"), Assert.Single(DataStreamFraming.ExtractProtobufsFromFramePayload(Data(Hex("0801")))));
 
         var reply = DataStreamFraming.EncodeEmptyReplyFrame(7);
         Assert.True(DataStreamFraming.TryDecodeFrame(reply, out var r, out var rc));

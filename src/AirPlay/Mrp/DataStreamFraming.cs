@@ -149,13 +149,15 @@ internal static class DataStreamFraming
         return SplitVarintPrefixed(data);
     }
 
-    private static IReadOnlyList<byte[]> SplitVarintPrefixed(byte[] data)
+    private static IReadOnlyList<byte[]> SplitVarintPrefixed(byte[] data, bool rawIfUnsplit = true)
     {
-        // Some frames carry raw protobuf without a varint prefix. If the first byte is 0x08
-        // (the tag of varint field 1), treat the data as one raw protobuf and return it whole.
-        if (data.Length > 0 && data[0] == 0x08)
+        // Some frames carry raw protobuf without a varint prefix; its first byte is 0x08 (the tag
+        // of varint field 1). A length prefix of 8 is 0x08 as well, so such data is returned whole
+        // as one raw protobuf only when it does not split into prefixed chunks.
+        if (rawIfUnsplit && data.Length > 0 && data[0] == 0x08)
         {
-            return new[] { data };
+            try { return SplitVarintPrefixed(data, false); }
+            catch (InvalidDataException) { return new[] { data }; }
         }
 
         var out_ = new List<byte[]>();
