@@ -1063,7 +1063,7 @@ public sealed class AppleTv : IAsyncDisposable
                 _sessionId = (remoteSid << 32) | (localSid & 0xFFFFFFFF);
                 _logger.LogDebug("Session established (sid={Sid:X})", _sessionId);
             }
-            catch (InvalidCastException)
+            catch (Exception ex) when (ex is InvalidCastException or FormatException or OverflowException)
             {
                 // tvOS response didn't carry the session ID in the expected shape; no follow-up.
             }
