@@ -1,7 +1,7 @@
 namespace AppleTvHomeKit;
 
 /// <summary>
-/// Controls how <see cref="AppleTvConnection"/> recovers after a faulted Companion Link stream.
+/// Controls how <see cref="AppleTv"/> recovers after a faulted Companion Link stream.
 /// Default is enabled with 1s → 60s exponential backoff and ±20% jitter.
 /// </summary>
 public sealed record ReconnectPolicy

@@ -66,7 +66,7 @@ internal sealed class RtspSession
         // An empty body returns null whatever its Content-Type.
         if (response.Body.Length == 0) return null;
 
-        var contentType = response.Headers.TryGetValue("Content-Type", out var ct2) ? ct2 : "";
+        var contentType = response.Headers.TryGetValue("Content-Type", out var typeHeader) ? typeHeader : "";
         // Treat any non-plist body as opaque.
         if (!contentType.Contains("apple-binary-plist", StringComparison.OrdinalIgnoreCase))
             return null;

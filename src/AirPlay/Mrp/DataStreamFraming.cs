@@ -160,21 +160,21 @@ internal static class DataStreamFraming
             catch (InvalidDataException) { return new[] { data }; }
         }
 
-        var out_ = new List<byte[]>();
+        var chunks = new List<byte[]>();
         var pos = 0;
         while (pos < data.Length)
         {
-            var v = (int)ReadVarint(data, ref pos);
+            var length = (int)ReadVarint(data, ref pos);
             // Lengths of 2^31 or more turn negative after the cast and are rejected. A zero length
             // adds an empty chunk.
-            if (v < 0 || pos + v > data.Length)
+            if (length < 0 || pos + length > data.Length)
                 throw new InvalidDataException("Malformed varint-prefixed protobuf stream");
-            var chunk = new byte[v];
-            Buffer.BlockCopy(data, pos, chunk, 0, v);
-            out_.Add(chunk);
-            pos += v;
+            var chunk = new byte[length];
+            Buffer.BlockCopy(data, pos, chunk, 0, length);
+            chunks.Add(chunk);
+            pos += length;
         }
-        return out_;
+        return chunks;
     }
 
     private static void WriteVarint(List<byte> output, ulong value)

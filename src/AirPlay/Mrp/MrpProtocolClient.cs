@@ -373,19 +373,19 @@ internal sealed class MrpProtocolClient : IAsyncDisposable
     /// </summary>
     private void FireIfChanged()
     {
-        ContentItem? firstWithMetadata;
+        ContentItem? lastWithMetadata;
         Protobuf.PlaybackState.Types.Enum state;
         lock (_stateLock)
         {
             // Pick the last content item with non-empty metadata.
-            firstWithMetadata = _items.Values.LastOrDefault(
+            lastWithMetadata = _items.Values.LastOrDefault(
                 i => i.Metadata is { } m && (m.HasTitle || m.HasTrackArtistName || m.HasAlbumName));
             state = _lastPlaybackState;
         }
 
         // With no item carrying a title, artist or album, nothing fires, even if the play state
         // changed.
-        if (firstWithMetadata?.Metadata is not { } meta) return;
+        if (lastWithMetadata?.Metadata is not { } meta) return;
 
         var info = BuildNowPlaying(meta, state);
         // The first snapshot is compared against null. An unchanged snapshot is not re-broadcast.
