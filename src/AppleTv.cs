@@ -425,8 +425,8 @@ public sealed class AppleTv : IAsyncDisposable
     {
         return EnqueueAsync(async (rpc, innerCt) =>
         {
-            int homeButton = 7;
-            int upButton = 1;
+            int homeButton = (int)RemoteButton.Home;
+            int upButton = (int)RemoteButton.Up;
             // Two nav events:
             //   1. Home held for 1.2 s.
             //   2. After a short pause, an Up press (down + up).

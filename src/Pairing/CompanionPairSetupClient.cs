@@ -204,7 +204,7 @@ internal sealed class CompanionPairSetupClient
 
         // Ed25519 public keys are 32 bytes. Anything else is rejected before it reaches Verify or
         // gets stored as the pairing key.
-        if (accessoryLtpk.Length != 32)
+        if (accessoryLtpk.Length != Ed25519.PublicKeyLength)
             throw new PairingException($"Accessory LTPK has unexpected length {accessoryLtpk.Length}");
 
         var accessorySignKey = HapHkdf.DeriveKey(sessionKey, AccessorySignSalt, AccessorySignInfo, 32);

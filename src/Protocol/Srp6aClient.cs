@@ -44,7 +44,7 @@ public sealed class Srp6aClient
         // with SHA-512, so the two must stay the same algorithm.
         srp.Init(HapSrpParameters.N, HapSrpParameters.G, new Sha512Digest(), random);
 
-        var identity = Encoding.UTF8.GetBytes("Pair-Setup");
+        var identity = Encoding.UTF8.GetBytes(HapSrpParameters.PairSetupIdentity);
         var pinBytes = Encoding.UTF8.GetBytes(password);
 
         // This must run before CalculateSecret, because it creates the private value that the

@@ -173,12 +173,12 @@ internal sealed class CompanionConnection : IAsyncDisposable
         // The 16 extra bytes are the Poly1305 tag, and the length field counts ciphertext plus
         // tag. For example, 100 payload bytes give innerLen 116, so the header is type, 0x00,
         // 0x00, 0x74.
-        int innerLen = payload.Length + 16;
-        // 0xFFFFFF is 16,777,215, so the largest payload is 16,777,199 bytes.
-        if (innerLen > 0xFFFFFF)
+        int innerLen = payload.Length + ChaCha20Poly1305Codec.TagLength;
+        // MaxPayloadLength is 16,777,215, so the largest payload is 16,777,199 bytes.
+        if (innerLen > CompanionFrameCodec.MaxPayloadLength)
             throw new ArgumentException($"Encrypted payload length {innerLen} exceeds 24-bit frame-length limit", nameof(payload));
 
-        byte[] wire = new byte[4 + innerLen];
+        byte[] wire = new byte[CompanionFrameCodec.HeaderSize + innerLen];
         wire[0] = (byte)type;
         wire[1] = (byte)((innerLen >> 16) & 0xFF);
         wire[2] = (byte)((innerLen >> 8) & 0xFF);
@@ -186,9 +186,9 @@ internal sealed class CompanionConnection : IAsyncDisposable
 
         var nonce = BuildSessionNonce(counter);
         // The header is authenticated as AAD, so its bytes must be final before Seal runs.
-        var aad = wire.AsSpan(0, 4);
+        var aad = wire.AsSpan(0, CompanionFrameCodec.HeaderSize);
         var sealed_ = cipher.Seal(nonce, payload, aad);
-        sealed_.AsSpan().CopyTo(wire.AsSpan(4));
+        sealed_.AsSpan().CopyTo(wire.AsSpan(CompanionFrameCodec.HeaderSize));
         return wire;
     }
 
@@ -210,7 +210,7 @@ internal sealed class CompanionConnection : IAsyncDisposable
 
         var nonce = BuildSessionNonce(counter);
         // AAD is the 4-byte header: type byte + 24-bit inner length (post-encryption length).
-        var aad = new byte[4];
+        var aad = new byte[CompanionFrameCodec.HeaderSize];
         aad[0] = (byte)rawFrame.Type;
         aad[1] = (byte)((rawFrame.Payload.Length >> 16) & 0xFF);
         aad[2] = (byte)((rawFrame.Payload.Length >> 8) & 0xFF);
@@ -224,7 +224,7 @@ internal sealed class CompanionConnection : IAsyncDisposable
     // 12-byte nonce: the 32-bit counter little-endian in the first four bytes, the rest zero.
     private static byte[] BuildSessionNonce(uint counter)
     {
-        var nonce = new byte[12];
+        var nonce = new byte[HapNonce.Length];
         // For example, counter 258 gives 02 01 00 00 followed by eight zero bytes.
         nonce[0] = (byte)(counter & 0xFF);
         nonce[1] = (byte)((counter >> 8) & 0xFF);
