@@ -99,7 +99,6 @@ internal static class BinaryPlist
         // N < 2^(bits-1) are unsigned, so we don't need to do anything fancy.
         // For 8-byte (64-bit) encodings treat as signed already (BigEndian
         // long read above). The encoder always emits 8 bytes for negatives.
-        if (span.Length == 8) return accum;
         return accum;
     }
 
@@ -386,7 +385,6 @@ internal static class BinaryPlist
         }
 
         private readonly List<object?> _objects = new();
-        private readonly Dictionary<object, int> _objectIndex = new(ReferenceEqualityComparer.Instance);
         private readonly List<long> _offsets = new();
         private readonly MemoryStream _body = new();
         private readonly List<(string Key, int Index)> _stringIndex = new();

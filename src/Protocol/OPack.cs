@@ -102,8 +102,7 @@ public static class OPack
             {
                 case null: WriteByte(0x04); break; // NULL tag
                 case bool b:
-                    var boolByte = b ? 0x01 : 0x02;
-                    WriteByte((byte)boolByte);
+                    WriteByte((byte)(b ? 0x01 : 0x02));
                     break;
                 case Guid g:
                     // The 16 bytes go in network byte order, as ReadUuid reads them.
